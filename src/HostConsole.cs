@@ -32,6 +32,7 @@ namespace Ralmevik.Host
                 serialPort.WriteTimeout = HostPort.WaitMiniSecs;
                 serialPort.PortName = comName;
                 serialPort.Handshake = HostPort.Handshake;
+                serialPort.Open();
 
                 if (HostIO.Instance.WriteAddressSRAM(serialPort,
                     bin,
@@ -61,6 +62,7 @@ namespace Ralmevik.Host
                 serialPort.WriteTimeout = HostPort.WaitMiniSecs;
                 serialPort.PortName = comName;
                 serialPort.Handshake = HostPort.Handshake;
+                serialPort.Open();
 
                 if (HostIO.Instance.ReadAddressMemory(serialPort, len, addr, dataAccessType) == HOST_RESULT.OK)
                 {

@@ -1,0 +1,26 @@
+using Ralmevik.Host;
+
+using System;
+using System.IO;
+
+namespace Ralmevik.Host.Example
+{
+    public static class Program
+    {
+        /// <summary>
+        /// Example PORT ADDRESS FILE: writes the file's bytes at ADDRESS (hex), reads back the
+        /// dwords that cover them and prints what was read as hex.
+        /// </summary>
+        public static void Main(string[] args)
+        {
+            byte[] bin = File.ReadAllBytes(args[2]);
+            uint addr = Convert.ToUInt32(args[1], 16);
+            var console = new HostConsole();
+
+            console.WriteData(args[0], bin, addr);
+            console.ReadData(args[0], (bin.Length + 3) / 4, addr);
+
+            Console.WriteLine(console.ReceiveData is null ? "nothing read" : BitConverter.ToString(console.ReceiveData));
+        }
+    }
+}
