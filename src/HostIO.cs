@@ -84,7 +84,7 @@ namespace Ralmevik.Host
                             }
 
                             //flow control
-                            inputID = inputID + 1 == 0 ? (byte)1 : (byte)(inputID + 1);
+                            inputID = (byte)(inputID + 1) == 0 ? (byte)1 : (byte)(inputID + 1);
 
                             //dataAccessType is 4bytes, there add +4 increment address field
                             addr += 4;
@@ -142,7 +142,7 @@ namespace Ralmevik.Host
                                             }
 
                                             //flow control
-                                            ID = ID + 1 == 0 ? (byte)1 : (byte)(ID + 1);
+                                            ID = (byte)(ID + 1) == 0 ? (byte)1 : (byte)(ID + 1);
                                         }
                                     }
                                 }                     
