@@ -16,8 +16,8 @@ socat pty,raw,echo=0,link="$host" pty,raw,echo=0,link="$work/device" &
 while [ ! -e "$host" ] || [ ! -e "$work/device" ]; do sleep 0.1; done
 
 export LD_PRELOAD="$work/libptyioctl.so"
-mono "$here/Device/bin/Debug/net48/Device.exe" "$work/device" > "$work/device.log" &
-until grep -q serving "$work/device.log"; do sleep 0.1; done
+mono "$here/Device/bin/Debug/net48/Device.exe" "$work/device" > "$work/device.log" 2>&1 &
+until grep -qs serving "$work/device.log"; do sleep 0.1; done
 
 if [ $# -gt 0 ]; then
     "$@"

@@ -1,8 +1,10 @@
 /*
- * Stand-in for a serial port's modem lines, loaded with LD_PRELOAD: a pty has no DTR or RTS,
- * so it answers the modem-line ioctls with ENOTTY and Mono's SerialPort.Open fails. Only those
- * four requests are made to succeed, with no line set, when the real call fails with ENOTTY;
- * every other call passes through unchanged.
+ * Stand-in for a serial port's modem lines and output queue on a pty, loaded with LD_PRELOAD.
+ * A pty has no DTR or RTS, so it answers the modem-line ioctls with ENOTTY and Mono's
+ * SerialPort.Open fails: those four requests are made to succeed, with no line set, when the real
+ * call fails with ENOTTY. A pty has no output queue of its own either: flushing it
+ * (DiscardOutBuffer) would discard what the far end has not read yet, bytes that a real port has
+ * already sent, so that flush does nothing on a pty. Every other call passes through unchanged.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -10,10 +12,18 @@
 #include <stdarg.h>
 #include <stddef.h>
 #include <sys/ioctl.h>
+#include <termios.h>
+
+static int (*real_ioctl)(int, unsigned long, ...);
+
+static int is_pty(int fd)
+{
+    int lines;
+    return real_ioctl(fd, TIOCMGET, &lines) == -1 && errno == ENOTTY;
+}
 
 int ioctl(int fd, unsigned long request, ...)
 {
-    static int (*real_ioctl)(int, unsigned long, ...);
     va_list args;
     va_start(args, request);
     void *arg = va_arg(args, void *);
@@ -36,4 +46,21 @@ int ioctl(int fd, unsigned long request, ...)
         return 0;
     }
     return result;
+}
+
+int tcflush(int fd, int queue)
+{
+    static int (*real_tcflush)(int, int);
+
+    if (real_tcflush == NULL)
+    {
+        real_tcflush = (int (*)(int, int))dlsym(RTLD_NEXT, "tcflush");
+        real_ioctl = (int (*)(int, unsigned long, ...))dlsym(RTLD_NEXT, "ioctl");
+    }
+
+    if (queue == TCOFLUSH && is_pty(fd))
+    {
+        return 0;
+    }
+    return real_tcflush(fd, queue);
 }

@@ -66,6 +66,7 @@ namespace Ralmevik.Host.Tests
         public void Dispose()
         {
             this.device?.Kill();
+            this.device?.WaitForExit();
             this.socat.Kill();
             this.socat.WaitForExit();
             Directory.Delete(this.folder, true);
