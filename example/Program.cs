@@ -1,5 +1,3 @@
-using Ralmevik.Host;
-
 using System;
 using System.IO;
 

@@ -49,7 +49,7 @@ namespace Ralmevik.Host.Tests
         }
 
         /// <summary>
-        /// Opens an end of the cable with the HostPort settings, as HostConsole does.
+        /// Opens an end of the cable with the HostPort timeouts and handshake.
         /// </summary>
         public static SerialPort Open(string path)
         {
