@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Stand-in for the device on its serial cable: makes a socat pty pair whose host end is HOST,
 # serves the far end with the device stand-in (stubs/Device, built by dotnet build or dotnet
-# test), runs COMMAND, if given, with the modem-line stand-in (ptyioctl.c) preloaded, and stops
+# test), runs COMMAND, if given, with the pty stand-in (ptyioctl.c) preloaded, and stops
 # the cable and the stand-in when it ends. Without COMMAND it serves until interrupted.
 # Usage: stubs/device.sh HOST [COMMAND...]
 set -eu

@@ -10,11 +10,17 @@
 #include <dlfcn.h>
 #include <errno.h>
 #include <stdarg.h>
-#include <stddef.h>
 #include <sys/ioctl.h>
 #include <termios.h>
 
 static int (*real_ioctl)(int, unsigned long, ...);
+static int (*real_tcflush)(int, int);
+
+__attribute__((constructor)) static void find_real_calls(void)
+{
+    real_ioctl = (int (*)(int, unsigned long, ...))dlsym(RTLD_NEXT, "ioctl");
+    real_tcflush = (int (*)(int, int))dlsym(RTLD_NEXT, "tcflush");
+}
 
 static int is_pty(int fd)
 {
@@ -28,11 +34,6 @@ int ioctl(int fd, unsigned long request, ...)
     va_start(args, request);
     void *arg = va_arg(args, void *);
     va_end(args);
-
-    if (real_ioctl == NULL)
-    {
-        real_ioctl = (int (*)(int, unsigned long, ...))dlsym(RTLD_NEXT, "ioctl");
-    }
 
     int result = real_ioctl(fd, request, arg);
     int modem_line = request == TIOCMGET || request == TIOCMSET || request == TIOCMBIS || request == TIOCMBIC;
@@ -50,14 +51,6 @@ int ioctl(int fd, unsigned long request, ...)
 
 int tcflush(int fd, int queue)
 {
-    static int (*real_tcflush)(int, int);
-
-    if (real_tcflush == NULL)
-    {
-        real_tcflush = (int (*)(int, int))dlsym(RTLD_NEXT, "tcflush");
-        real_ioctl = (int (*)(int, unsigned long, ...))dlsym(RTLD_NEXT, "ioctl");
-    }
-
     if (queue == TCOFLUSH && is_pty(fd))
     {
         return 0;
