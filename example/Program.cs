@@ -1,3 +1,5 @@
+using Ralmevik.Host.Contact;
+
 using System;
 using System.IO;
 
@@ -7,7 +9,7 @@ namespace Ralmevik.Host.Example
     {
         /// <summary>
         /// Example PORT ADDRESS FILE: writes the file's bytes at ADDRESS (hex), reads back the
-        /// dwords that cover them and prints what was read as hex.
+        /// dwords that cover them and prints what was read as hex, or the name of the failure.
         /// </summary>
         public static void Main(string[] args)
         {
@@ -15,10 +17,14 @@ namespace Ralmevik.Host.Example
             uint addr = Convert.ToUInt32(args[1], 16);
             var console = new HostConsole();
 
-            console.WriteData(args[0], bin, addr);
-            console.ReadData(args[0], (bin.Length + 3) / 4, addr);
+            HOST_RESULT host_result = console.WriteData(args[0], bin, addr);
 
-            Console.WriteLine(console.ReceiveData is null ? "nothing read" : BitConverter.ToString(console.ReceiveData));
+            if (host_result == HOST_RESULT.OK)
+            {
+                host_result = console.ReadData(args[0], (bin.Length + 3) / 4, addr);
+            }
+
+            Console.WriteLine(host_result == HOST_RESULT.OK ? BitConverter.ToString(console.ReceiveData) : HostContact.HOST_RESULTConverter(host_result));
         }
     }
 }

@@ -16,12 +16,13 @@ namespace Ralmevik.Host
 
         /// <summary>
         /// The default access type is 0x83, the write flag 0x80 combined with block access 0x03.
+        /// Returns the result of the write.
         /// </summary>
-        public void WriteData(string comName, byte[] bin, uint addr, byte dataAccessType = (byte)(HostContact.SXS_HOST_WRITE_NOT_READ | HostContact.SXS_HOST_BLOCK_ACCESS))
+        public HOST_RESULT WriteData(string comName, byte[] bin, uint addr, byte dataAccessType = (byte)(HostContact.SXS_HOST_WRITE_NOT_READ | HostContact.SXS_HOST_BLOCK_ACCESS))
         {
             // Each call builds a new port from the HostPort settings and passes it to the shared
             // HostIO instance. ReceiveData is replaced only when the operation returns OK;
-            // otherwise it keeps the previous result.
+            // otherwise it keeps the previous result, and the result is returned either way.
             using (SerialPort serialPort = new SerialPort())
             {
                 serialPort.BaudRate = HostPort.BaudRate;
@@ -34,23 +35,26 @@ namespace Ralmevik.Host
                 serialPort.Handshake = HostPort.Handshake;
                 serialPort.Open();
 
-                if (HostIO.Instance.WriteAddressSRAM(serialPort,
+                HOST_RESULT host_result = HostIO.Instance.WriteAddressSRAM(serialPort,
                     bin,
                     addr,
-                    dataAccessType) == HOST_RESULT.OK)
+                    dataAccessType);
+
+                if (host_result == HOST_RESULT.OK)
                 {
                     this.ReceiveData = HostIO.Instance.ReceiveData;
                 }
 
                 serialPort.Close();
+                return host_result;
             }
         }
 
         /// <summary>
         /// The default is DWORD access, which matches the 4-byte address step that
-        /// ReadAddressMemory takes for each request.
+        /// ReadAddressMemory takes for each request. Returns the result of the read.
         /// </summary>
-        public void ReadData(string comName, int len, uint addr, byte dataAccessType = HostContact.SXS_HOST_DWORD_ACCESS)
+        public HOST_RESULT ReadData(string comName, int len, uint addr, byte dataAccessType = HostContact.SXS_HOST_DWORD_ACCESS)
         {
             using (SerialPort serialPort = new SerialPort())
             {
@@ -64,12 +68,15 @@ namespace Ralmevik.Host
                 serialPort.Handshake = HostPort.Handshake;
                 serialPort.Open();
 
-                if (HostIO.Instance.ReadAddressMemory(serialPort, len, addr, dataAccessType) == HOST_RESULT.OK)
+                HOST_RESULT host_result = HostIO.Instance.ReadAddressMemory(serialPort, len, addr, dataAccessType);
+
+                if (host_result == HOST_RESULT.OK)
                 {
                     this.ReceiveData = HostIO.Instance.ReceiveData;
                 }
 
                 serialPort.Close();
+                return host_result;
             }
         }
     }

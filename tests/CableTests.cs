@@ -19,15 +19,21 @@ namespace Ralmevik.Host.Tests
         [Fact]
         public void HostConsoleWritesAndReadsBackThroughTheDevice()
         {
+            var console = new HostConsole();
+            byte[] bin = Pattern(300);
+
             using (var cable = new Cable())
             {
                 cable.StartDevice();
-                var console = new HostConsole();
-                byte[] bin = Pattern(300);
+                Assert.Equal(HOST_RESULT.OK, console.WriteData(cable.Host, bin, 0x1000));
+                Assert.Equal(HOST_RESULT.OK, console.ReadData(cable.Host, 75, 0x1000));
+                Assert.Equal(bin, console.ReceiveData);
+            }
 
-                console.WriteData(cable.Host, bin, 0x1000);
-                console.ReadData(cable.Host, 75, 0x1000);
-
+            // No device answers: the failure is returned and ReceiveData keeps the last read.
+            using (var idle = new Cable())
+            {
+                Assert.Equal(HOST_RESULT.ERROR_READ_TIMEOUT, console.ReadData(idle.Host, 1, 0));
                 Assert.Equal(bin, console.ReceiveData);
             }
         }
@@ -97,7 +103,9 @@ namespace Ralmevik.Host.Tests
             using (SerialPort device = Cable.Open(cable.Device))
             {
                 var hostRead = new HostRead(host);
-                device.Write(new byte[] { 0x01, 0x02, 0xAD, 0x00, 0x06, 0xFF, 0x5C, 0xEE, 0x5C, 0xEC, 0x5C, 0xA3, 0x00, 0x00, 0x33 }, 0, 15);
+                // A frame whose type byte is 0xFE is dropped up to the next start byte.
+                device.Write(new byte[] { 0xAD, 0x00, 0x06, 0xFE, 0x01, 0x02, 0x03, 0x04, 0x05, 0x06 }, 0, 10);
+                device.Write(new byte[] { 0x01, 0x02, 0x03, 0xAD, 0x00, 0x06, 0xFF, 0x5C, 0xEE, 0x5C, 0xEC, 0x5C, 0xA3, 0x00, 0x00, 0x33 }, 0, 16);
 
                 Assert.Equal(HOST_RESULT.OK, hostRead.Read(10));
                 Assert.Equal(new byte[] { 0xAD, 0x00, 0x06, 0xFF, 0x11, 0x13, 0x5C, 0x00, 0x00, 0x33 }, hostRead.ReceiveData);

@@ -28,6 +28,11 @@ namespace Ralmevik.Host.Tests
                 0x5C, 0xEE, 0x5C, 0xEC, 0x5C, 0xA3, 0x20
             };
             Assert.Equal(expected, hostWrite.ToBytes());
+
+            // A frame that carries no payload: length 6, checksum FF ^ 83 ^ 13 ^ 11 = 0x7E.
+            hostWrite.DataPay = null;
+            hostWrite.CalCheckSum();
+            Assert.Equal(new byte[] { 0xAD, 0x00, 0x06, 0xFF, 0x83, 0x5C, 0xEC, 0x5C, 0xEE, 0x00, 0x00, 0x7E }, hostWrite.ToBytes());
         }
 
         [Fact]

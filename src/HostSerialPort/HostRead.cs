@@ -31,7 +31,7 @@ namespace Ralmevik.Host.HostSerialPort
         {
             byte data;
             byte firstPkt = 0;
-            byte buf = 0;
+            int buf = 0;
             bool needEscapeBack = false;
 
             MemoryStream memoryStream = new MemoryStream();
@@ -71,11 +71,12 @@ namespace Ralmevik.Host.HostSerialPort
                 binaryWriter.Write(data);
                 buf++;
 
-                // A frame whose type byte is wrong is dropped and collection starts again from
-                // zero.
+                // A frame whose type byte is wrong is dropped and collection starts again at the
+                // next start byte.
                 if (buf == 4 && data != HostContact.SXS_DEBUG_RMC)
                 {
                     buf = 0;
+                    firstPkt = 0;
                     binaryWriter.Dispose();
                     memoryStream.Dispose();
                     memoryStream = new MemoryStream();

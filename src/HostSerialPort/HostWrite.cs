@@ -38,7 +38,7 @@ namespace Ralmevik.Host.HostSerialPort
             }
 
             //set length;
-            Length = (ushort)(6 + DataPay.Length);
+            Length = (ushort)(6 + (DataPay?.Length ?? 0));
             byte[] wr_byte_array;
 
             using (MemoryStream memoryStream = new MemoryStream())
