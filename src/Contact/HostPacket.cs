@@ -8,7 +8,7 @@ namespace Ralmevik.Host.Contact
     {
         public byte Header { get; private set; } = SXS_RMT_START_FRM;
         public byte DataType { get; set; } = SXS_DEBUG_RMC;
-        public byte DataAccessType { get; set; } = 0x02;
+        public byte DataAccessType { get; set; } = SXS_HOST_DWORD_ACCESS;
         public ushort Length { get; set; }
         public uint WRAddress { protected get; set; }
         public byte CRCNum { get; set; }

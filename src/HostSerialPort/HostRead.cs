@@ -55,7 +55,7 @@ namespace Ralmevik.Host.HostSerialPort
 
                 // 0x5C marks an escape. The next byte is restored with XOR 0xFF, so 0xEE becomes
                 // 0x11.
-                if (needEscapeBack == false && data == 0x5C)
+                if (needEscapeBack == false && data == HostContact.RBBSLASH)
                 {
                     needEscapeBack = true;
                     continue;
