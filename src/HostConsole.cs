@@ -18,7 +18,7 @@ namespace Ralmevik.Host
         /// The default access type is 0x83, the write flag 0x80 combined with block access 0x03.
         /// Returns the result of the write.
         /// </summary>
-        public HOST_RESULT WriteData(string comName, byte[] bin, uint addr, byte dataAccessType = (byte)(HostContact.SXS_HOST_WRITE_NOT_READ | HostContact.SXS_HOST_BLOCK_ACCESS))
+        public HOST_RESULT WriteData(string comName, byte[] bin, uint addr, byte dataAccessType = HostContact.SXS_HOST_WRITE_NOT_READ | HostContact.SXS_HOST_BLOCK_ACCESS)
         {
             // Each call builds a new port from the HostPort settings and passes it to the shared
             // HostIO instance. ReceiveData is replaced only when the operation returns OK;

@@ -184,7 +184,7 @@ namespace Ralmevik.Host
         /// stops at the first result that is not OK. An empty bin sends nothing and returns
         /// ERROR_INVALID_VALUE.
         /// </summary>
-        public HOST_RESULT WriteAddressSRAM(SerialPort serialPort, byte[] bin, uint addr, byte dataAccessType = (byte)(SXS_HOST_WRITE_NOT_READ | SXS_HOST_BLOCK_ACCESS))
+        public HOST_RESULT WriteAddressSRAM(SerialPort serialPort, byte[] bin, uint addr, byte dataAccessType = SXS_HOST_WRITE_NOT_READ | SXS_HOST_BLOCK_ACCESS)
         {
             try
             {

@@ -75,15 +75,15 @@ namespace Ralmevik.Host.HostSerialPort
                         switch (b)
                         {
                             case HostContact.RBXON://dec 17
-                                outputUshort = (ushort)(HostContact.RBNOTXON << 8 | HostContact.RBBSLASH);
+                                outputUshort = HostContact.RBNOTXON << 8 | HostContact.RBBSLASH;
                                 break;
 
                             case HostContact.RBXOFF://dec 19
-                                outputUshort = (ushort)(HostContact.RBNOTXOFF << 8 | HostContact.RBBSLASH);
+                                outputUshort = HostContact.RBNOTXOFF << 8 | HostContact.RBBSLASH;
                                 break;
 
                             case HostContact.RBBSLASH://dec 92
-                                outputUshort = (ushort)(HostContact.RBNOTBSLASH << 8 | HostContact.RBBSLASH);
+                                outputUshort = HostContact.RBNOTBSLASH << 8 | HostContact.RBBSLASH;
                                 break;
 
                             default:
