@@ -65,8 +65,8 @@ namespace Ralmevik.Host.HostSerialPort
                 wr_byte_array = memoryStream.ToArray();
                 ushort outputUshort = 0;
 
-                using (MemoryStream rt_output_memoryStream = new MemoryStream())
-                using (BinaryWriter rt_output_binaryWriter = new BinaryWriter(rt_output_memoryStream))
+                using (MemoryStream escapedMemoryStream = new MemoryStream())
+                using (BinaryWriter escapedBinaryWriter = new BinaryWriter(escapedMemoryStream))
                 {
                     // Escaping covers every byte of the frame, including the header and the
                     // checksum.
@@ -95,15 +95,15 @@ namespace Ralmevik.Host.HostSerialPort
                         {
                             // The ushort is written low byte first, so the 0x5C marker comes
                             // before the complement. For example, 0x11 goes out as 5C EE.
-                            rt_output_binaryWriter.Write(outputUshort);
+                            escapedBinaryWriter.Write(outputUshort);
                         }
                         else
                         {
-                            rt_output_binaryWriter.Write(b);
+                            escapedBinaryWriter.Write(b);
                         }
 
                     }
-                    wr_byte_array = rt_output_memoryStream.ToArray();
+                    wr_byte_array = escapedMemoryStream.ToArray();
                 }
 
                 return wr_byte_array;
